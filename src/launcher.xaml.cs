@@ -140,7 +140,7 @@ namespace Dalnerex
                 {
                     // The list is kept so UpdateButton_Click applies exactly what was found here
                     // without fetching it again.
-                    this._filesToUpdate = await this._gameUpdater.GetClientFilesToUpdateAsync(_userSettings.Expansion);
+                    this._filesToUpdate = await this._gameUpdater.GetClientFilesToUpdateAsync(_userSettings.Expansion, CancellationToken.None);
 
                     // The check for missing files is skipped while updates are pending. The Update
                     // button is handled first.
@@ -162,7 +162,7 @@ namespace Dalnerex
                 // This check is reached both with and without a client. When it fails,
                 // ReadyToDownloadUI replaces the remaining controls and keeps the ready-to-play
                 // tip.
-                var fullyDownloaded = await _gameUpdater.IsGameFullyDownloaded(_userSettings.Expansion);
+                var fullyDownloaded = await _gameUpdater.IsGameFullyDownloaded(_userSettings.Expansion, CancellationToken.None);
                 if (fullyDownloaded == false)
                 {
                     // Display UI indicating more is needed to play game
@@ -213,7 +213,7 @@ namespace Dalnerex
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            Animations.FadeOut(this.SocialsPopup);
+            Animations.FadeOut(this.SocialsPopup, 150);
         }
 
         #endregion Top Buttons
@@ -225,11 +225,11 @@ namespace Dalnerex
             // The same button toggles the popup. Any left click on the window also fades it out.
             if (this.SocialsPopup.Visibility != Visibility.Visible)
             {
-                Animations.FadeIn(this.SocialsPopup);
+                Animations.FadeIn(this.SocialsPopup, 150);
                 return;
             }
 
-            Animations.FadeOut(this.SocialsPopup);
+            Animations.FadeOut(this.SocialsPopup, 150);
         }
 
         // Open Community website
@@ -368,7 +368,7 @@ namespace Dalnerex
                 MessageBox.Show("Nothing to update.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            await _gameUpdater.UpdateClientFilesAsync(_userSettings.Expansion, this._filesToUpdate);
+            await _gameUpdater.UpdateClientFilesAsync(_userSettings.Expansion, this._filesToUpdate, CancellationToken.None);
             // The list is dropped before the re-check, which fetches a fresh one.
             this._filesToUpdate = null;
             await CheckForUpdates();
@@ -556,7 +556,7 @@ namespace Dalnerex
                 if (!availableExpansions.Contains(_userSettings.Expansion))
                 {
                     // then we need to update the expansion to one that's valid
-                    ExpansionComboBox.SelectedItem = availableExpansions.First().ToString();
+                    ExpansionComboBox.SelectedItem = availableExpansions.First().GetEnumDisplayName();
                 }
                 else
                 {

@@ -35,7 +35,7 @@ namespace Dalnerex.Helpers
             return displayNames;
         }
 
-        public static string GetEnumDisplayName<T>(T enumValue) where T : Enum
+        public static string GetEnumDisplayName<T>(this T enumValue) where T : Enum
         {
             if (enumValue == null)
             {
