@@ -97,7 +97,7 @@ internal partial class GameUpdater : IGameUpdater
         // The stream is requested from downloadedBytes and the file is opened in Append mode, so
         // new bytes continue the partial zip. The offset and the file length must stay in step.
         await using var httpStream = await _downloaderService.GetGameFileStream(url, downloadedBytes, cancellationToken);
-        // FileShare.Delete lets the temp file be deleted while this stream is still open.
+        // The stream is closed before extraction, so the zip is whole on disk when it is read.
         await using var fileStream = new FileStream(tempZipPath, FileMode.Append, FileAccess.Write, FileShare.Delete);
 
         var buffer = new byte[65536];
@@ -124,6 +124,7 @@ internal partial class GameUpdater : IGameUpdater
         // The final report covers bytes read since the last timed report, including a download
         // that took under one second.
         ProgressChangedEvent?.Invoke(this, totalRead, totalBytes, readSinceLastProgressChanged, sw.Elapsed);
+        await fileStream.DisposeAsync();
         ExtractAndDeleteZip(tempZipPath);
     }
 
