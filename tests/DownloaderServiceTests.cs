@@ -19,5 +19,11 @@ public class DownloaderServiceTests
 
         Assert.Equal("2.0.0.0", await downloader.DownloadFileString(refusedWithFailover));
         await Assert.ThrowsAsync<HttpRequestException>(() => downloader.DownloadFileString(refusedWithout));
+
+        // An https address stays https on its failover host: the stand-in speaks plain http, so
+        // the retry fails its TLS handshake there instead of fetching the file unencrypted.
+        var refusedSecure = refusedWithFailover.Replace("http://", "https://");
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => downloader.DownloadFileString(refusedSecure));
+        Assert.Equal(HttpRequestError.SecureConnectionError, error.HttpRequestError);
     }
 }

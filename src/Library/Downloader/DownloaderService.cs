@@ -54,6 +54,7 @@ namespace Dalnerex.Library.Downloader {
                         return await response.Content.ReadAsStreamAsync(cancellationToken);
                     } else {
                         currentUrl = response.Headers.Location.ToString();
+                        response.Dispose();
                     }
                 } while (true);
             }, urlToFile, cancellationToken, false);
@@ -109,7 +110,7 @@ namespace Dalnerex.Library.Downloader {
         /// <summary>
         /// Executes a download action with DNS failover support.
         /// If the primary request fails with an HttpRequestException and the URL's host
-        /// exists in the failover list, retries with the fallback URL.
+        /// exists in the failover list, retries with the fallback URL over the same scheme.
         /// </summary>
         private async Task<T> ExecuteWithFailover<T>(
             Func<HttpClient, string, Task<T>> action,
@@ -123,10 +124,6 @@ namespace Dalnerex.Library.Downloader {
             } catch (HttpRequestException) {
                 if (_dnsFailoverSettings.TryGetValue(baseUrl, out var fallbackDns)) {
                     var fallbackUrl = url.Replace(baseUrl, fallbackDns);
-                    if (fallbackUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
-                        fallbackUrl = "http://" + fallbackUrl[8..];
-                    }
-
                     return await action(client, fallbackUrl);
                 }
                 throw;
