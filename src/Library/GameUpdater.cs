@@ -752,8 +752,8 @@ internal partial class GameUpdater : IGameUpdater
     {
         // handles the case where the file is in fact a sparse file and needs special handling.
         var oldFileInfoAttributes = fileInfo.Attributes;
-        // ReadOnly is cleared so the file can be opened for writing and truncated. The original
-        // attributes are put back afterwards.
+        // ReadOnly is cleared so the file can be opened for writing, truncated or deleted. The
+        // original attributes are put back on a file that is kept.
         fileInfo.Attributes &= ~FileAttributes.ReadOnly;
 
         const int blockSize = 0x20000; // This is from CDN client
@@ -810,11 +810,11 @@ internal partial class GameUpdater : IGameUpdater
             }
         }
 
-        fileInfo.Attributes = oldFileInfoAttributes;
-
         // Zero means nothing usable was kept, so the download starts over from an empty file.
         if (downloadOffset == 0)
             fileInfo.Delete();
+        else
+            fileInfo.Attributes = oldFileInfoAttributes;
 
         return downloadOffset;
     }
