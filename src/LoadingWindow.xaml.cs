@@ -94,7 +94,9 @@ public partial class LoadingWindow : Window
             // If updates are available, perform the update and exit
             await UpdateProgressAsync(0, "Downloading launcher updates...");
             await _launcherUpdater.PerformUpdateAsync(default, progress);
-            // The launcher will be updated and restarted by PerformUpdateAsync if successful
+            // The launcher will be updated and restarted by PerformUpdateAsync if successful. A
+            // failed update has shown its error there, and the launcher exits as well.
+            Application.Current.Shutdown();
             return;
         }
 
