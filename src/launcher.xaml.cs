@@ -95,8 +95,9 @@ namespace Dalnerex
                 Interval = TimeSpan.FromMinutes(30)
             };
             // DispatcherTimer ticks run on the UI thread, so CheckForUpdates can touch controls
-            // directly. A check runs every 30 minutes while the window is open.
-            _periodicTimer.Tick += async (sender, e) => { await CheckForUpdates(); };
+            // directly. A check runs every 30 minutes while the window is open and no download
+            // holds a cancellation source.
+            _periodicTimer.Tick += async (sender, e) => { if (_cancellationTokenSource == null) await CheckForUpdates(); };
             _periodicTimer.Start();
         }
 
@@ -368,10 +369,17 @@ namespace Dalnerex
                 MessageBox.Show("Nothing to update.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            await _gameUpdater.UpdateClientFilesAsync(_userSettings.Expansion, this._filesToUpdate, CancellationToken.None);
-            // The list is dropped before the re-check, which fetches a fresh one.
-            this._filesToUpdate = null;
-            await CheckForUpdates();
+            try
+            {
+                await _gameUpdater.UpdateClientFilesAsync(_userSettings.Expansion, this._filesToUpdate, CancellationToken.None);
+                // The list is dropped before the re-check, which fetches a fresh one.
+                this._filesToUpdate = null;
+                await CheckForUpdates();
+            }
+            catch (Exception ex)
+            {
+                ShowExceptionMessageBox(ex);
+            }
         }
 
         private async void DownloadButton_Click(object sender, RoutedEventArgs e)
@@ -473,14 +481,14 @@ namespace Dalnerex
 
         private async Task HandleZippedClientDownload(bool existsCorrectWowClient, CancellationToken cancellationToken)
         {
-            // Nothing is downloaded, and no status check runs, when a correct client is already
-            // present.
+            // Nothing is downloaded when a correct client is already present. The status check
+            // runs either way.
             if (!existsCorrectWowClient)
             {
                 await _gameUpdater.DownloadAndExtractZippedClient(_userSettings.Expansion, cancellationToken);
-
-                await CheckForUpdates();
             }
+
+            await CheckForUpdates();
         }
 
         private async void CancelUpdateButton_Click(object sender, RoutedEventArgs e)
@@ -512,9 +520,8 @@ namespace Dalnerex
                     : 0);
             this.DownloadedHolder.Text = downloadedSoFar.SizeSuffix();
             this.TotalSizeHolder.Text = totalSizeToDownload.SizeSuffix();
-            // Only the Minutes and Seconds parts of the TimeSpan are shown, so a whole hour is not
-            // displayed: 3,900 s renders as "5:00 minutes".
-            this.TimeRemainingHolder.Text = $"{estimatedTimeLeft.Minutes}:{estimatedTimeLeft.Seconds:D2} minutes";
+            // Hours are counted into the minutes: 3,900 s renders as "65:00 minutes".
+            this.TimeRemainingHolder.Text = $"{(int)estimatedTimeLeft.TotalMinutes}:{estimatedTimeLeft.Seconds:D2} minutes";
             this.SpeedHolder.Text = $"({bitsPerSecond} Mbps)";
         }
         
