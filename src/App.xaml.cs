@@ -125,9 +125,11 @@ namespace Dalnerex
             base.OnStartup(e);
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
-            await AppHost.StopAsync();
+            // Waited for here: the dispatcher is stopping, so a continuation posted to it would
+            // never run.
+            AppHost.StopAsync().GetAwaiter().GetResult();
             AppHost.Dispose();
 
             base.OnExit(e);
